@@ -90,20 +90,26 @@ namespace SerialPrinter
             int bmpHeight = _bmp.Height;
             Bitmap copiedimg = new Bitmap(_bmp);
 
-            // Packet is a 4-byte header plus one byte per 8 horizontal pixels per row; the 384x150
-            // text image gives 4 + 48*150 = 7204 bytes.
-            byte[] top = new byte[4 + bmpWidth * bmpHeight];
+            // Packet is a 4-byte header per 255 rows plus one byte per 8 horizontal pixels per row;
+            // the 384x150 text image gives 4 + 48*150 = 7204 bytes.
+            byte[] top = new byte[4 * ((bmpHeight + 254) / 255) + bmpWidth * bmpHeight];
             top[0] = 0x12;  //マジックナンバー
             top[1] = 0x2a;
-            // Height and width are cast to a single byte each, so only images up to 255 rows and
-            // 255*8 pixels wide fit the header without wrapping.
-            top[2] = (byte)bmpHeight;
+            // The width is cast to a single byte, so only images up to 255*8 pixels wide fit the
+            // header without wrapping.
+            top[2] = (byte)Math.Min(bmpHeight, 255);
             top[3] = (byte)bmpWidth;
 
             //byte配列に画像のドットデータを突っ込む
             int nmCnt = 4;
             for (int y = 0; y < bmpHeight; y++)
             {
+                if (y > 0 && y % 255 == 0)
+                {
+                    Array.Copy(top, 0, top, nmCnt, 4);
+                    top[nmCnt + 2] = (byte)Math.Min(bmpHeight - y, 255);
+                    nmCnt += 4;
+                }
                 for (int x = 0; x < bmpWidth; x++)
                 {//横１ドットは1bit(8dot単位)
                     byte _data = 0;
@@ -144,7 +150,7 @@ namespace SerialPrinter
             }
             catch (Exception e)
             {
-                Console.Write(e.Message, "エラー発生");
+                Console.Write("エラー発生: {0}\n", e.Message);
             }
             finally
             {

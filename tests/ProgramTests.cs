@@ -82,6 +82,11 @@ namespace SerialPrinter.Tests
             }
             string said;
             Assert.Equal(new byte[] { 0x81, 0x80, 0x00, 0x01 }, Dots(Run(out said, "PORT", "img", file), 2, 2));
+            // 256 rows go out as bands of 255 and 1, each with its own header.
+            new Bitmap(8, 256).Save(file);
+            byte[] sent = Run(out said, "PORT", "img", file);
+            Assert.Equal(new byte[] { 0x12, 0x2A, 255, 1 }, sent.Skip(5).Take(4));
+            Assert.Equal(new byte[] { 0x12, 0x2A, 1, 1, 255 }, sent.Skip(264));
         }
 
         [Fact]
