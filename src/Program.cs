@@ -70,9 +70,6 @@ namespace SerialPrinter
 
         private static void CreateBitmap(string _str)
         {
-            int nmWidth = Program.nmWidth;
-            int nmHeight = Program.nmHeight;
-
             Bitmap bmpres = new Bitmap(nmWidth, nmHeight);
             
             Graphics gc = Graphics.FromImage(bmpres);
