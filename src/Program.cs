@@ -83,19 +83,19 @@ namespace SerialPrinter
         {
             // Integer division drops any trailing pixels when the width is not a multiple of 8; a
             // 200-pixel QR image sends 25 bytes per row.
-            int bmpWidth = _bmp.Width / 8;
+            int bytesPerRow = _bmp.Width / 8;
             int bmpHeight = _bmp.Height;
             Bitmap copiedimg = new Bitmap(_bmp);
 
             // Packet is a 4-byte header per 255 rows plus one byte per 8 horizontal pixels per row;
             // the 384x150 text image gives 4 + 48*150 = 7204 bytes.
-            byte[] top = new byte[4 * ((bmpHeight + 254) / 255) + bmpWidth * bmpHeight];
+            byte[] top = new byte[4 * ((bmpHeight + 254) / 255) + bytesPerRow * bmpHeight];
             top[0] = 0x12;  //マジックナンバー
             top[1] = 0x2a;
             // The width is cast to a single byte, so only images up to 255*8 pixels wide fit the
             // header without wrapping.
             top[2] = (byte)Math.Min(bmpHeight, 255);
-            top[3] = (byte)bmpWidth;
+            top[3] = (byte)bytesPerRow;
 
             //byte配列に画像のドットデータを突っ込む
             int nmCnt = 4;
@@ -107,7 +107,7 @@ namespace SerialPrinter
                     top[nmCnt + 2] = (byte)Math.Min(bmpHeight - y, 255);
                     nmCnt += 4;
                 }
-                for (int x = 0; x < bmpWidth; x++)
+                for (int x = 0; x < bytesPerRow; x++)
                 {//横１ドットは1bit(8dot単位)
                     byte _data = 0;
                     for (int cnt = 0; cnt < 8; cnt++)
